@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace PPTRemote
 {
@@ -360,7 +361,7 @@ namespace PPTRemote
 
                 MemoryStream ms = new MemoryStream();
                 img.Save(ms, ImageFormat.Png);
-                byte[] data = ms.GetBuffer();
+                byte[] data = ms.ToArray();
 
                 if (data.Length == imageSize)
                 {
@@ -624,7 +625,7 @@ namespace PPTRemote
                 img.Save(ms, ImageFormat.Png);
             }
 
-            byte[] data = ms.GetBuffer();
+            byte[] data = ms.ToArray();
 
             if (data.Length > 65500 && mRemotePhone.grayColors == true)
             {
@@ -646,7 +647,7 @@ namespace PPTRemote
                 Bitmap bmp = SaveGIFWithNewColorTable(tempImg, "", bpp, false);
                 ms = new MemoryStream();
                 bmp.Save(ms, ImageFormat.Png);
-                data = ms.GetBuffer();
+                data = ms.ToArray();
                 tempImg.Dispose();
                 bmp.Dispose();
             }
@@ -860,6 +861,37 @@ namespace PPTRemote
             // Dispose of BMP before leaving method.
             bmp.Dispose( );
             return recommended;
+        }
+
+        // The picture as an indexed bitmap with a palette of nColors gray levels; saved as GIF when a file name is given.
+
+        private Bitmap SaveGIFWithNewColorTable(Bitmap image, string filename, uint nColors, bool fTransparent)
+        {
+            Bitmap bitmap = new Bitmap(image.Width, image.Height, PixelFormat.Format8bppIndexed);
+            ColorPalette palette = GetColorPalette(nColors);
+            for (uint i = 0; i < nColors; i++)
+            {
+                int intensity = (int)(i * 255 / (nColors - 1));
+                palette.Entries[i] = Color.FromArgb(fTransparent && i == 0 ? 0 : 255, intensity, intensity, intensity);
+            }
+            bitmap.Palette = palette;
+
+            BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
+            byte[] row = new byte[bitmapData.Stride];
+            for (int y = 0; y < image.Height; y++)
+            {
+                for (int x = 0; x < image.Width; x++)
+                {
+                    Color c = image.GetPixel(x, y);
+                    row[x] = (byte)((c.R * 0.3 + c.G * 0.59 + c.B * 0.11) * (nColors - 1) / 255 + 0.5);
+                }
+                Marshal.Copy(row, 0, bitmapData.Scan0 + y * bitmapData.Stride, row.Length);
+            }
+            bitmap.UnlockBits(bitmapData);
+
+            if (filename.Length > 0)
+                bitmap.Save(filename, ImageFormat.Gif);
+            return bitmap;
         }
     }
 }
