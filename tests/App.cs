@@ -27,8 +27,10 @@ namespace Tests
             string copy = null;
             if (presentation)
             {
-                copy = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+                string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+                copy = Path.Combine(folder, "Sample.txt");
                 File.Copy(Sample, copy);
+                File.Copy(Path.Combine(Path.GetDirectoryName(Sample), "photo.png"), Path.Combine(folder, "photo.png"));
             }
             Environment.SetEnvironmentVariable("POWERPOINT_PRESENTATION", copy);
 
@@ -127,37 +129,36 @@ namespace Tests
             return Tuple.Create((int)header[1], data);
         }
 
-        // CONNECT, the picture properties of a 480 x 800 phone, then CONNECT_ESTABLISHED.
-        public void Connect(bool showCurrentSlide)
+        // CONNECT, the picture properties of a 480 x 800 phone, then CONNECT_ESTABLISHED with the phone's options.
+        public void Connect(bool showCurrentSlide, byte gray = 0, byte mode = 0)
         {
             Send(1);
             Tuple<int, byte[]> ask = Read();
             Assert.Equal(9, ask.Item1);
             Assert.Equal(new byte[] { 1, 94 }, ask.Item2);
             byte show = (byte)(showCurrentSlide ? 1 : 0);
-            Send(9, 0, 0, 0, 0, 1, 224, 3, 32, 0, show, 0, 1);
+            Send(9, 0, 0, 0, 0, 1, 224, 3, 32, gray, show, 0, 1);
             Thread.Sleep(100);
-            Send(2, 0, show, 0);
+            Send(2, gray, show, mode);
         }
 
-        // Title, subtitle and notes of a SET_SLIDE packet.
-        public static string[] SlideTexts(byte[] data)
+        // The texts, each with a 2-byte length, from pos to the end.
+        public static string[] Texts(byte[] data, int pos)
         {
-            string[] texts = new string[3];
-            for (int i = 0, pos = 1; i < 3; i++)
+            var texts = new System.Collections.Generic.List<string>();
+            for (int len; pos < data.Length; pos += 2 + len)
             {
-                int len = (data[pos] << 8) | data[pos + 1];
-                texts[i] = Encoding.UTF8.GetString(data, pos + 2, len);
-                pos += 2 + len;
+                len = (data[pos] << 8) | data[pos + 1];
+                texts.Add(Encoding.UTF8.GetString(data, pos + 2, len));
             }
-            return texts;
+            return texts.ToArray();
         }
 
         public string NextSlideTitle()
         {
             Tuple<int, byte[]> slide = Read();
             Assert.Equal(11, slide.Item1);
-            return SlideTexts(slide.Item2)[0];
+            return Texts(slide.Item2, 1)[0];
         }
 
         public void Dispose()

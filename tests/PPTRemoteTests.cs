@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -59,7 +60,7 @@ namespace Tests
                 Tuple<int, byte[]> slide = phone.Read();
                 Assert.Equal(11, slide.Item1);
                 Assert.Equal(1, slide.Item2[0]);
-                Assert.Equal(new[] { "Welcome", "PPTRemote sample presentation", "Greet the audience and say what the talk is about." }, Phone.SlideTexts(slide.Item2));
+                Assert.Equal(new[] { "Welcome", "PPTRemote sample presentation", "Greet the audience and say what the talk is about." }, Phone.Texts(slide.Item2, 1).Take(3));
 
                 Tuple<int, byte[]> picture = phone.Read();
                 Assert.Equal(12, picture.Item1);
@@ -100,7 +101,7 @@ namespace Tests
                     phone.Send(20, 0);
                     Tuple<int, byte[]> slide = phone.Read();
                     Assert.Equal(0, slide.Item2[0]);
-                    Assert.Equal(title, Phone.SlideTexts(slide.Item2)[0]);
+                    Assert.Equal(title, Phone.Texts(slide.Item2, 1)[0]);
                 }
                 phone.Send(21, 0);
                 Assert.Equal("Agenda", phone.NextSlideTitle());

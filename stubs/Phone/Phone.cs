@@ -219,7 +219,7 @@ namespace Phone
                     text = "slide " + Global.getLengthAtPos(data, 1) + " of " + Global.getLengthAtPos(data, 3) + ": " + texts(data, 5, 3);
                     break;
                 case Global.Commands.SET_PRELOAD_SLIDE_NEW:
-                    text = "slide " + Global.getLengthAtPos(data, 1) + " of " + Global.getLengthAtPos(data, 3) + ": " + picture(data, 12);
+                    text = "slide " + Global.getLengthAtPos(data, 1) + " (current " + Global.getLengthAtPos(data, 3) + "): " + picture(data, 12);
                     break;
                 default:
                     text = Global.getDataAsString(data, data.Length);

@@ -13,6 +13,8 @@ namespace Microsoft.Office.Interop.PowerPoint
 {
     public enum PpPlaceholderType { ppPlaceholderTitle = 1, ppPlaceholderBody = 2, ppPlaceholderCenterTitle = 3, ppPlaceholderSubtitle = 4 }
 
+    public enum PpSlideShowPointerType { ppSlideShowPointerArrow = 1, ppSlideShowPointerPen = 2 }
+
     // One PowerPoint for the whole process: every Application sees the same presentation and the same show.
     public class Application
     {
@@ -114,10 +116,19 @@ namespace Microsoft.Office.Interop.PowerPoint
         {
             mSlides = slides;
             CurrentShowPosition = 0;
+            PointerType = PpSlideShowPointerType.ppSlideShowPointerArrow;
             Next();
         }
 
         public int CurrentShowPosition { get; private set; }
+
+        public PpSlideShowPointerType PointerType { get; set; }
+
+        // Shows the slide, hidden or not.
+        public void GotoSlide(int Index) { CurrentShowPosition = Index; }
+
+        // Nothing draws on the stand-in's slides, so there is nothing to erase.
+        public void EraseDrawing() { }
 
         public void Next() { move(1); }
 
