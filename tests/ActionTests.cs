@@ -18,26 +18,20 @@ namespace Tests
         [Fact]
         public void ListSendsEverySlidesNumberAndTitle()
         {
-            using (App app = new App())
-            using (Phone phone = new Phone())
+            App.WithPhone((app, phone) =>
             {
-                phone.Connect(false);
-                phone.NextSlideTitle();
                 phone.Send(23, 0);
                 Tuple<int, byte[]> list = phone.Read();
                 Assert.Equal(10, list.Item1);
                 Assert.Equal(new[] { "", "1. Welcome", "2. Agenda", "3. Backup figures", "4. Results", "5. Thank you" }, Phone.Texts(list.Item2, 0));
-            }
+            });
         }
 
         [Fact]
         public void GotoMovesTheShowButNotPastTheLastSlide()
         {
-            using (App app = new App())
-            using (Phone phone = new Phone())
+            App.WithPhone((app, phone) =>
             {
-                phone.Connect(false);
-                phone.NextSlideTitle();
                 phone.Send(22, 4);
                 Assert.Equal("Results", phone.NextSlideTitle());
                 phone.Send(22, 9);
@@ -45,17 +39,14 @@ namespace Tests
                 Assert.Equal("Agenda", phone.NextSlideTitle());
                 phone.Send(21, 0);
                 Assert.Equal("Welcome", phone.NextSlideTitle());
-            }
+            });
         }
 
         [Fact]
         public void TimerAdvancesTheShowUntilStopped()
         {
-            using (App app = new App())
-            using (Phone phone = new Phone())
+            App.WithPhone((app, phone) =>
             {
-                phone.Connect(false);
-                phone.NextSlideTitle();
                 phone.Send(24, 1);
                 Assert.Equal("Welcome", phone.NextSlideTitle());
                 Assert.Equal("Agenda", phone.NextSlideTitle());
@@ -63,32 +54,26 @@ namespace Tests
                 Thread.Sleep(1500);
                 phone.Send(22, 5);
                 Assert.Equal("Thank you", phone.NextSlideTitle());
-            }
+            });
         }
 
         [Fact]
         public void HiddenSlideIsShownOnRequest()
         {
-            using (App app = new App())
-            using (Phone phone = new Phone())
+            App.WithPhone((app, phone) =>
             {
-                phone.Connect(false);
-                phone.NextSlideTitle();
                 phone.Send(22, 2);
                 phone.NextSlideTitle();
                 phone.Send(25);
                 Assert.Equal("Backup figures", phone.NextSlideTitle());
-            }
+            });
         }
 
         [Fact]
         public void PointerMovesTheMouseAndSetsThePointerType()
         {
-            using (App app = new App())
-            using (Phone phone = new Phone())
+            App.WithPhone((app, phone) =>
             {
-                phone.Connect(false);
-                phone.NextSlideTitle();
                 phone.Send(20, 0);
                 phone.NextSlideTitle();
                 // pen, on a 350 x 360 picture, 35 right of its centre and 36 above it
@@ -96,17 +81,14 @@ namespace Tests
                 Rectangle screen = Screen.PrimaryScreen.Bounds;
                 App.Wait(() => Cursor.Position == new Point(screen.Width / 2 + screen.Width / 10, screen.Height / 2 - screen.Height / 10));
                 Assert.Equal(PpSlideShowPointerType.ppSlideShowPointerPen, Show().PointerType);
-            }
+            });
         }
 
         [Fact]
         public void DrawTurnsThePenOnAndOff()
         {
-            using (App app = new App())
-            using (Phone phone = new Phone())
+            App.WithPhone((app, phone) =>
             {
-                phone.Connect(false);
-                phone.NextSlideTitle();
                 phone.Send(20, 0);
                 phone.NextSlideTitle();
                 phone.Send(27, 1);
@@ -114,7 +96,7 @@ namespace Tests
                 phone.Send(27, 2);
                 phone.Send(27, 0);
                 App.Wait(() => Show().PointerType == PpSlideShowPointerType.ppSlideShowPointerArrow);
-            }
+            });
         }
 
         [Fact]

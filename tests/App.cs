@@ -58,6 +58,18 @@ namespace Tests
             return Ui(form => form.Controls[0].Controls.Cast<Control>().Select(c => c.Text).ToArray());
         }
 
+        // Starts the program and connects a phone without pictures, which gets slide 1 first.
+        public static void WithPhone(Action<App, Phone> test)
+        {
+            using (App app = new App())
+            using (Phone phone = new Phone())
+            {
+                phone.Connect(false);
+                Assert.Equal("Welcome", phone.NextSlideTitle());
+                test(app, phone);
+            }
+        }
+
         public static void Wait(Func<bool> condition)
         {
             for (int i = 0; i < 100 && !condition(); i++)

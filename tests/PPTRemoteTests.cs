@@ -89,11 +89,8 @@ namespace Tests
         [Fact]
         public void NextAndPreviousMoveTheShowPastHiddenSlides()
         {
-            using (App app = new App())
-            using (Phone phone = new Phone())
+            App.WithPhone((app, phone) =>
             {
-                phone.Connect(false);
-                Assert.Equal("Welcome", phone.NextSlideTitle());
                 phone.Send(20, 0);
                 Assert.Equal("Welcome", phone.NextSlideTitle());
                 foreach (string title in new[] { "Agenda", "Results" })
@@ -105,20 +102,14 @@ namespace Tests
                 }
                 phone.Send(21, 0);
                 Assert.Equal("Agenda", phone.NextSlideTitle());
-            }
+            });
         }
 
         [Fact]
         public void PacketsAreFramedWhetherJoinedOrSplit()
         {
-            using (App app = new App())
-            using (Phone phone = new Phone())
+            App.WithPhone((app, phone) =>
             {
-                phone.Connect(false);
-                Assert.Equal("Welcome", phone.NextSlideTitle());
-                byte[] next = Phone.Packet(20, 0);
-                byte[] prev = Phone.Packet(21, 0);
-
                 phone.SendBytes(new byte[] { 0, 20, 0, 1, 0, 0, 20, 0, 1, 0 });
                 Assert.Equal("Welcome", phone.NextSlideTitle());
                 Assert.Equal("Agenda", phone.NextSlideTitle());
@@ -130,7 +121,7 @@ namespace Tests
                 Thread.Sleep(200);
                 phone.SendBytes(new byte[] { 1, 0 });
                 Assert.Equal("Agenda", phone.NextSlideTitle());
-            }
+            });
         }
 
         [Fact]
@@ -156,11 +147,8 @@ namespace Tests
         [Fact]
         public void DisconnectShowsWaitingAndListensAgain()
         {
-            using (App app = new App())
-            using (Phone phone = new Phone())
+            App.WithPhone((app, phone) =>
             {
-                phone.Connect(false);
-                phone.NextSlideTitle();
                 App.Wait(() => app.Texts()[0] == "Connected to a phone");
                 phone.Send(3);
                 Assert.Null(phone.Read());
@@ -170,7 +158,7 @@ namespace Tests
                     next.Connect(false);
                     Assert.Equal("Welcome", next.NextSlideTitle());
                 }
-            }
+            });
         }
 
         [Fact]
