@@ -9,6 +9,7 @@ namespace PPTRemote
         public static Image DrawReflection(Image img, Color toBackground, int reflectivity)
         {
             int reflectionHeight = img.Height / 2;
+            Rectangle reflection = new Rectangle(0, img.Height, img.Width, reflectionHeight);
             Bitmap result = new Bitmap(img.Width, img.Height + reflectionHeight);
             using (Graphics g = Graphics.FromImage(result))
             using (Bitmap mirror = new Bitmap(img))
@@ -16,12 +17,10 @@ namespace PPTRemote
                 mirror.RotateFlip(RotateFlipType.RotateNoneFlipY);
                 g.Clear(toBackground);
                 g.DrawImage(img, 0, 0, img.Width, img.Height);
-                g.DrawImage(mirror, new Rectangle(0, img.Height, img.Width, reflectionHeight),
-                    new Rectangle(0, 0, img.Width, reflectionHeight), GraphicsUnit.Pixel);
-                Rectangle fade = new Rectangle(0, img.Height, img.Width, reflectionHeight);
-                using (Brush brush = new LinearGradientBrush(fade, Color.FromArgb(255 - 255 * reflectivity / 100, toBackground),
+                g.DrawImage(mirror, reflection, new Rectangle(0, 0, img.Width, reflectionHeight), GraphicsUnit.Pixel);
+                using (Brush brush = new LinearGradientBrush(reflection, Color.FromArgb(255 - 255 * reflectivity / 100, toBackground),
                     toBackground, LinearGradientMode.Vertical))
-                    g.FillRectangle(brush, fade);
+                    g.FillRectangle(brush, reflection);
             }
             return result;
         }

@@ -104,9 +104,11 @@ namespace PPTRemote
                     }
                     return;
                 case Global.Commands.ACTION_DRAW:
-                    if (show != null && mRemotePhone.pointerType == 2)
+                    if (show == null)
+                        return;
+                    if (mRemotePhone.pointerType == 2)
                         show.EraseDrawing();
-                    else if (show != null)
+                    else
                         show.PointerType = mRemotePhone.pointerType == 1 ? PpSlideShowPointerType.ppSlideShowPointerPen : PpSlideShowPointerType.ppSlideShowPointerArrow;
                     return;
                 default:
