@@ -70,6 +70,16 @@ namespace Tests
                 using (Image image = Image.FromStream(new MemoryStream(picture.Item2, 8, length)))
                     Assert.Equal(new Size(350, 360), image.Size);
                 App.Wait(() => app.Texts()[0] == "Connected to a phone");
+
+                // the show starts on slide 1, whose picture the phone has: its texts come without it
+                phone.Send(20, 0);
+                slide = phone.Read();
+                Assert.Equal(3, slide.Item2[0]);
+                Assert.Equal("Welcome", Phone.Texts(slide.Item2, 1)[0]);
+                // slide 2's picture, of another size, follows its texts
+                phone.Send(20, 0);
+                Assert.Equal(1, phone.Read().Item2[0]);
+                Assert.Equal(12, phone.Read().Item1);
             }
         }
 

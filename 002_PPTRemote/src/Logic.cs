@@ -367,17 +367,6 @@ namespace PPTRemote
                 {
                     // image already in phone
                     PicSendType = 3;
-                    origianlImg.Dispose();
-                    img.Dispose();
-                    try
-                    {
-                        File.Delete(imageFileName);
-                    }
-                    catch (Exception e)
-                    {
-                        mView.showMessageBoxError("Exception showSlide: " + e.ToString() + "\n\nPlease restart PPT Remote");
-                    }
-                    return;
                 }
                 else
                 {
