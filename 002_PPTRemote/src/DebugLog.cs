@@ -15,9 +15,9 @@ namespace PPTRemote
                     try
                     {
                                                 
-                        using (BinaryWriter w = new BinaryWriter(File.Open(fileName, FileMode.Create)))
+                        using (StreamWriter w = new StreamWriter(File.Open(fileName, FileMode.Create)))
                         {
-                            DateTime Now = System.DateTime.Now.Date;
+                            DateTime Now = System.DateTime.Now;
                             string CurrDate = Now.DayOfWeek + " " + Now.Day + " " + Now.ToString("MMMM") + " " + Now.ToString("HH:mm:ss");
                             w.Write("DEBUG LOG CREATED: " + CurrDate + CRLF + CRLF);
                             w.Close();
