@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 
 namespace PPTRemote
 {
@@ -54,7 +53,7 @@ namespace PPTRemote
                     newPacketLength = (int)Global.getLengthAtPos(newPacket, Global.POSITION_LENGTH) + HEADER_LENGTH;
 
                     sendPacket send = new sendPacket(newPacket, newPacketLength, this.mLogic );
-                    (new Thread(new ThreadStart(send.send))).Start();
+                    send.send();
 
                     if (more == false)
                         break;
