@@ -621,6 +621,7 @@ namespace PPTRemote
                 Bitmap tempImg;
                 if (preload == false)
                 {
+                    thisImg.Dispose();
                     thisImg = ImageEffectsHelper.DrawReflection(img, Color.LightGray, 50);
                     tempImg = new Bitmap(thisImg);
                 }
@@ -630,7 +631,9 @@ namespace PPTRemote
                     tempImg = new Bitmap(img);
                 }
 
-                tempImg = ConvertToGrayscale(tempImg);
+                Bitmap colorImg = tempImg;
+                tempImg = ConvertToGrayscale(colorImg);
+                colorImg.Dispose();
         
                 uint bpp = 32;
                 Bitmap bmp = SaveGIFWithNewColorTable(tempImg, "", bpp, false);
